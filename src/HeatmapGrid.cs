@@ -817,7 +817,7 @@ namespace ZalriRen
                 "survivors have raised the danger level from [FFAA00]{fromLevel}[-] to [FF0000]{toLevel}[-] by making too much noise. The area is unstable; waiting for danger to drop is the safest choice for everyone.",
                 new[] { "fromLevel", fromLevel.ToString(), "toLevel", toLevel.ToString() });
 
-            BroadcastWorldChat(SpawnDebugPatcher.PublicFormatAiEventMessage(biome, eventName, eventDetail, "FF7A00"));
+            BroadcastWorldChat(SpawnDebugPatcher.PublicFormatAiEventMessage(FormatBiomeLabel(biome), eventName, eventDetail, "FF7A00"));
         }
 
         // Centralized broadcast for hazard level decrease.
@@ -832,7 +832,7 @@ namespace ZalriRen
                 "danger has decreased from [FFAA00]{fromLevel}[-] to [A5D6A7]{toLevel}[-]. The most dangerous zombies are leaving the area.",
                 new[] { "fromLevel", fromLevel.ToString(), "toLevel", toLevel.ToString() });
 
-            BroadcastWorldChat(SpawnDebugPatcher.PublicFormatAiEventMessage(biome, eventName, eventDetail, "4FC3F7"));
+            BroadcastWorldChat(SpawnDebugPatcher.PublicFormatAiEventMessage(FormatBiomeLabel(biome), eventName, eventDetail, "4FC3F7"));
         }
 
         // Global chat broadcast

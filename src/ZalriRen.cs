@@ -184,7 +184,13 @@ namespace ZalriRen
             { if (string.Equals(a.GetName().Name, "SylanoCustomZombieSpawner", StringComparison.Ordinal)) { spawner = a; break; } }
             if (spawner == null)
             { Debug.Log("[AEC-Events] SylanoCustomZombieSpawner NOT found -- heatmap events disabled."); return; }
+            Activate();
+        }
 
+        // Kept out of InitMod, so compiling InitMod does not load the spawner assembly that it looks for.
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+        private static void Activate()
+        {
             new Harmony("sylano.custom.zombie.events").PatchAll(typeof(ServerEventsApi).Assembly);
 
             // Mirror settings from SpawnDebug.HeatmapEvents into the runtime config.
