@@ -349,7 +349,7 @@ namespace ZalriRen
                         for (var i = 0; i < players.Count; i++)
                         {
                             var player = players[i];
-                            if (player == null || player == null) continue;
+                            if (player == null || player.IsDead()) continue;
                             if (!SpawnDebugPatcher.IsStormActive(player.position)) continue;
                             var pBiome = GetBiomeNameAt(world, (int)player.position.x, (int)player.position.z);
                             lock (_sync) { ApplyStormEscalation(GetOrCreate(pBiome), pBiome); }
@@ -644,22 +644,23 @@ namespace ZalriRen
                     return;
                 }
 
-                // Boss spawned successfully
+                // Boss spawned successfully; the level rises by one, up to 5.
+                var spawnedLevel = Math.Min(levelToFire + 1, 5);
                 lock (_sync)
                 {
                     // The spawned entity id replaces the marker, so Tick's alive check decides
                     // when the next boss may come.
                     cell.ActiveBossEntityId = entityId;
-                    cell.EscalationLevel = levelToFire + 1;
+                    cell.EscalationLevel = spawnedLevel;
                     cell.BaseBossTier = absTier;
                 }
 
-                SpawnDebugPatcher.BiomeEscalationLevels[biomeName] = levelToFire + 1;
+                SpawnDebugPatcher.BiomeEscalationLevels[biomeName] = spawnedLevel;
                 // The mirror holds the tier the spawner actually chose, while BaseBossTier keeps
                 // the requested tier.
                 SpawnDebugPatcher.BiomeBossTiers[biomeName] = selectedTier;
 
-                BroadcastHazardIncrease(biomeName, levelToFire, levelToFire + 1);
+                BroadcastHazardIncrease(biomeName, levelToFire, spawnedLevel);
 
 
                 // Escorts spawn around the boss position, not around the player.

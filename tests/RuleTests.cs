@@ -80,7 +80,7 @@ namespace ZalriRen.Tests
         [Fact]
         public void Storm_RaisesTheBiomeToItsLevelAndFillsHeat_SoABossOfTheNextLevelComes()
         {
-            var world = NewWorld(out var a, out _);
+            var world = NewWorld(out var a, out var b);
             Player(world, -50);
             HeatmapConfig.StormEnabled = true;
             HeatmapConfig.StormHeatmapEscalationLevel = 2;
@@ -91,6 +91,15 @@ namespace ZalriRen.Tests
             Assert.Contains($"Storm: biome '{a}' escalated to level 2, heat 100%", Out.ToString());
             Assert.Contains("zombieBossRadiated", world.GetEntities().Select(e => e.entityName));
             Assert.Equal(3, SpawnDebugPatcher.BiomeEscalationLevels[a]);
+
+            // A boss at the top level keeps the level at 5.
+            Player(world, 50);
+            HeatmapConfig.StormEnabled = true;
+            HeatmapConfig.StormHeatmapEscalationLevel = 5;
+            SpawnDebugPatcher.ActiveStorms.Add((new Vector3(50, 40, 0), 20f));
+            try { GameManager.Instance.Update(); }
+            finally { HeatmapConfig.StormEnabled = false; SpawnDebugPatcher.ActiveStorms.Clear(); }
+            Assert.Equal(5, SpawnDebugPatcher.BiomeEscalationLevels[b]);
         }
 
         [Fact]
