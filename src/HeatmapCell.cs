@@ -54,14 +54,14 @@ namespace ZalriRen
         internal int GetNextBossAbsoluteTier(int gsHint = 0)
         {
             // Determine baseline: stamped hazard tier takes priority; otherwise infer from GS hint
-            int base_ = BaseBossTier > 0 ? BaseBossTier : TierFromGs(gsHint);
+            int baseTier = BaseBossTier > 0 ? BaseBossTier : TierFromGs(gsHint);
 
             // Escalation only activates if there's a meaningful baseline + escalation requested.
-            if (EscalationLevel == 0 || base_ == 0) return 0;
+            if (EscalationLevel == 0 || baseTier == 0) return 0;
 
             // Example: with BaseBossTier 0 and gsHint 6000 the base is 9, and at escalation level
             // 2 the result is 11.
-            return base_ + EscalationLevel;
+            return baseTier + EscalationLevel;
         }
 
         internal static int BossTierFromHazardLevel(int hazardLevel)

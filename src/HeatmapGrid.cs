@@ -233,15 +233,15 @@ namespace ZalriRen
                     member = null;
                     foreach (var n in new[] { "gameStage", "GameStage" })
                     {
-                        var f2 = t.GetField(n, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic);
-                        if (f2 != null) { member = f2; break; }
+                        var f = t.GetField(n, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic);
+                        if (f != null) { member = f; break; }
                         var p = t.GetProperty(n, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic);
                         if (p != null) { member = p; break; }
                     }
                     _gsMemberCache[t] = member;
                 }
                 if (member is FieldInfo fi) { gs = (int)fi.GetValue(entity); return true; }
-                if (member is PropertyInfo pi2) { gs = (int)pi2.GetValue(entity); return true; }
+                if (member is PropertyInfo pi) { gs = (int)pi.GetValue(entity); return true; }
             }
             catch { }
             return false;
@@ -565,8 +565,8 @@ namespace ZalriRen
                     foreach (var p in playersInBiome)
                     {
                         if (!IsEligibleBossTarget(p, out var pGs)) continue;
-                        TryGetGS(target, out var targetGs2);
-                        if (target == null || pGs > targetGs2) target = p;
+                        TryGetGS(target, out var targetGs);
+                        if (target == null || pGs > targetGs) target = p;
                     }
                     if (target == null)
                     {
