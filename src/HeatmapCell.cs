@@ -19,7 +19,7 @@ namespace ZalriRen
         /// Starts at float.MinValue, so the elapsed time in IsChainCooldownActive is huge and no
         /// cooldown reports as active until a chain start is recorded.
         /// </summary>
-        internal float LastChainStartTime    = -3.4028235E+38f;
+        internal float LastChainStartTime    = float.MinValue;
         internal int   LastKillerEntityId    = -1;
 
         internal void AddKillHeat() { AddKillHeat(1); }

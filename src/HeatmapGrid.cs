@@ -214,8 +214,8 @@ namespace ZalriRen
         /// Maps each entity runtime type to its game-stage field or property. A type with no such
         /// member is stored as null so the search is not repeated.
         /// </summary>
-        private static readonly Dictionary<Type, System.Reflection.MemberInfo> _gsMemberCache =
-            new Dictionary<Type, System.Reflection.MemberInfo>();
+        private static readonly Dictionary<Type, MemberInfo> _gsMemberCache =
+            new Dictionary<Type, MemberInfo>();
 
         /// <summary>
         /// Looks for "gameStage" and then "GameStage", checking the field before the property for
@@ -761,7 +761,6 @@ namespace ZalriRen
                 cell.LastChainStartTime = float.MinValue;
                 cell.LastWarningSentAtLevel = -1;
             }
-            int _;
             // Mirrored entries are removed rather than set to 0, so GetLocalStatus falls back to
             // the cell's zeroed values.
             SpawnDebugPatcher.BiomeEscalationLevels.TryRemove(biome, out _);

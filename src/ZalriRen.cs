@@ -118,7 +118,7 @@ namespace ZalriRen
 
                     // Centres x and z on the block's middle and keeps y at its base. For example,
                     // a block at (10, 40, -3) gives (10.5, 40, -2.5).
-                    Vector3 worldCenter = new Vector3(worldPos.x + 0.5f, (float)worldPos.y, worldPos.z + 0.5f);
+                    Vector3 worldCenter = new Vector3(worldPos.x + 0.5f, worldPos.y, worldPos.z + 0.5f);
                     HeatmapGrid.CoolNeighborhood(worldCenter, worldPos, 50f);
                 }
             }
